@@ -72,11 +72,11 @@ public sealed class FrameRenderer : IDisposable
             TransitionIn? transition = null;
             double progress = 1;
             // A transition is drawn only when the clip has a clip before it, a transition kind
-            // other than None, a positive duration, and the time still falls within that duration
+            // other than Cut, a positive duration, and the time still falls within that duration
             // from the clip's start.
             if (current is { } incoming
                 && index > 0
-                && incoming.Transition is { Kind: not TransitionKind.None } style
+                && incoming.Transition is { Kind: not TransitionKind.Cut } style
                 && style.Duration > TimeSpan.Zero
                 && time - incoming.Start < style.Duration)
             {

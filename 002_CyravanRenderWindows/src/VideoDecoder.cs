@@ -110,12 +110,13 @@ public sealed class VideoDecoder : IDisposable
             if (sample is null) continue;
             // Zero sample duration falls back to one thirtieth of a second in ticks.
             var duration = sample.SampleDuration > 0 ? sample.SampleDuration : DefaultFrameDuration;
-            // Samples that finish at or before the requested time are skipped, so the kept frame
-            // is the first one covering it.
-            if (timestamp + duration <= requested) continue;
+            // Every sample read is copied, so at end of stream Pixels holds the last frame; samples
+            // that finish at or before the requested time are read past, so the kept frame is the
+            // first one covering it.
             Copy(sample);
             _frameTime = timestamp;
             _frameDuration = duration;
+            if (timestamp + duration <= requested) continue;
             return true;
         }
         return HasFrame;
