@@ -115,8 +115,6 @@ public sealed class IMFSourceReader : IDisposable
     public IMFMediaType GetCurrentMediaType(SourceReaderIndex streamIndex)
     {
         var type = new IMFMediaType();
-        type.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-        type.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32);
         type.Set(MediaTypeAttributeKeys.FrameSize, ((ulong)_width << 32) | (uint)_height);
         type.Set(MediaTypeAttributeKeys.DefaultStride, (uint)(_width * 4));
         return type;

@@ -18,20 +18,16 @@ public sealed class AudioStreamDescriptor(AudioEncodingProperties encodingProper
     public AudioEncodingProperties EncodingProperties { get; } = encodingProperties;
 }
 
-/// <summary>One frame, or one stretch of sound, with its place in time.</summary>
+/// <summary>One frame, or one stretch of sound. A track's samples are taken to follow each other
+/// without gaps, so their timestamps aren't kept.</summary>
 public sealed class MediaStreamSample
 {
-    private MediaStreamSample(IBuffer buffer, TimeSpan timestamp)
-    {
-        Buffer = buffer;
-        Timestamp = timestamp;
-    }
+    private MediaStreamSample(IBuffer buffer) => Buffer = buffer;
 
     internal IBuffer Buffer { get; }
-    public TimeSpan Timestamp { get; }
     public TimeSpan Duration { get; set; }
 
-    public static MediaStreamSample CreateFromBuffer(IBuffer buffer, TimeSpan timestamp) => new(buffer, timestamp);
+    public static MediaStreamSample CreateFromBuffer(IBuffer buffer, TimeSpan timestamp) => new(buffer);
 }
 
 public sealed class MediaStreamSource(IMediaStreamDescriptor descriptor, IMediaStreamDescriptor descriptor2)

@@ -20,9 +20,9 @@ public sealed class MediaRatio
     public override string ToString() => $"{Numerator}/{Denominator}";
 }
 
+/// <summary>A video's size, rate and bit rate; uncompressed frames are always BGRA8.</summary>
 public sealed class VideoEncodingProperties
 {
-    public string Subtype { get; set; } = "H264";
     public uint Width { get; set; }
     public uint Height { get; set; }
     public uint Bitrate { get; set; }
@@ -33,12 +33,12 @@ public sealed class VideoEncodingProperties
     public IDictionary<Guid, object> Properties { get; } = new Dictionary<Guid, object>();
 
     public static VideoEncodingProperties CreateUncompressed(string subtype, uint width, uint height) =>
-        new() { Subtype = subtype, Width = width, Height = height };
+        new() { Width = width, Height = height };
 }
 
 public sealed class AudioEncodingProperties
 {
-    public string Subtype { get; set; } = "";
+    internal string Subtype { get; private init; } = "";
     public uint SampleRate { get; set; }
     public uint ChannelCount { get; set; }
     public uint BitsPerSample { get; set; }
