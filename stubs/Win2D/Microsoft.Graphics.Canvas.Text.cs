@@ -31,7 +31,7 @@ public sealed class CanvasTextLayout : IDisposable
 {
     private readonly SKFont _font;
     private readonly SKFontMetrics _metrics;
-    private readonly List<(int Start, string Text, float X)> _lines = [];
+    private readonly List<(int Start, string Text, float X, float Width)> _lines = [];
     private readonly bool[] _underlined;
     private readonly float _top;
 
@@ -59,7 +59,7 @@ public sealed class CanvasTextLayout : IDisposable
             _ => (requestedHeight - height) / 2,
         };
         var left = _lines.Min(line => line.X);
-        LayoutBounds = new Rect(left, _top, _lines.Max(line => line.X + _font.MeasureText(line.Text)) - left, height);
+        LayoutBounds = new Rect(left, _top, _lines.Max(line => line.X + line.Width) - left, height);
     }
 
     /// <summary>The laid-out text's box, relative to the layout's origin.</summary>
@@ -91,13 +91,14 @@ public sealed class CanvasTextLayout : IDisposable
 
     private void AddLine(int start, string text, float width, CanvasHorizontalAlignment alignment)
     {
-        var spare = width - _font.MeasureText(text);
+        var lineWidth = _font.MeasureText(text);
+        var spare = width - lineWidth;
         _lines.Add((start, text, alignment switch
         {
             CanvasHorizontalAlignment.Left => 0,
             CanvasHorizontalAlignment.Right => spare,
             _ => spare / 2,
-        }));
+        }, lineWidth));
     }
 
     internal void Draw(SKCanvas canvas, float x, float y, SKColor color)
@@ -107,7 +108,7 @@ public sealed class CanvasTextLayout : IDisposable
         var thickness = _metrics.UnderlineThickness ?? _font.Size / 15;
         for (var i = 0; i < _lines.Count; i++)
         {
-            var (start, text, left) = _lines[i];
+            var (start, text, left, _) = _lines[i];
             var baseline = y + _top + i * LineHeight - _metrics.Ascent;
             canvas.DrawText(text, x + left, baseline, SKTextAlign.Left, _font, paint);
             // Each run of underlined characters gets one bar under it.
