@@ -89,8 +89,8 @@ public sealed class FrameRenderer : IDisposable
             var previousBitmap = previous == null ? null : await BitmapForAsync(previous, time).ConfigureAwait(false);
             var currentBitmap = current == null ? null : await BitmapForAsync(current, time).ConfigureAwait(false);
 
-            // Drop decoders the playhead has left behind or is far from.
-            ReleaseFinishedVideos(time);
+            // Drop decoders the playhead has left behind or is far from, but not those drawn now.
+            ReleaseFinishedVideos(time, previous, current);
 
             using var ds = Target.CreateDrawingSession();
             // The frame is cleared to opaque black, so gaps around fitted pictures and faded
@@ -287,13 +287,14 @@ public sealed class FrameRenderer : IDisposable
     }
 
     /// <summary>Releases decoders of clips that ended over a second ago or
-    /// start more than thirty seconds ahead.</summary>
-    private void ReleaseFinishedVideos(TimeSpan time)
+    /// start more than thirty seconds ahead, other than the clips drawn now.</summary>
+    private void ReleaseFinishedVideos(TimeSpan time, VisualClip? previous, VisualClip? current)
     {
         // The keys are copied with ToList before entries are removed, so the dictionary is never
         // changed while it is being enumerated.
-        foreach (var clip in _videos.Keys.Where(c => c.End < time - TimeSpan.FromSeconds(1)
-                                                     || c.Start > time + TimeSpan.FromSeconds(30)).ToList())
+        foreach (var clip in _videos.Keys.Where(c => !ReferenceEquals(c, previous) && !ReferenceEquals(c, current)
+                                                     && (c.End < time - TimeSpan.FromSeconds(1)
+                                                         || c.Start > time + TimeSpan.FromSeconds(30))).ToList())
         {
             var (decoder, frame) = _videos[clip];
             decoder?.Dispose();
@@ -585,7 +586,13 @@ public sealed class FrameRenderer : IDisposable
         var cached = _cache.FindIndex(entry =>
             string.Equals(entry.Key, path, StringComparison.OrdinalIgnoreCase));
         if (cached >= 0)
-            return _cache[cached].Image;
+        {
+            // A hit moves to the end, so eviction never drops a bitmap this frame has just fetched.
+            var hit = _cache[cached];
+            _cache.RemoveAt(cached);
+            _cache.Add(hit);
+            return hit.Image;
+        }
         CanvasBitmap image;
         try
         {
@@ -596,8 +603,7 @@ public sealed class FrameRenderer : IDisposable
             return null;
         }
         _cache.Add((path, image));
-        // Eviction removes the oldest entry added. Cache hits do not move an entry, so the order
-        // is first in, first out, and at most six bitmaps are kept.
+        // Eviction removes the least recently used entry, and at most six bitmaps are kept.
         if (_cache.Count > CachedImages)
         {
             _cache[0].Image.Dispose();

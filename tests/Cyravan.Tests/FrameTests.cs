@@ -1,4 +1,6 @@
 using Cyravan.Core;
+using Cyravan.Render.Windows;
+using Microsoft.Graphics.Canvas;
 using static Cyravan.Tests.Media;
 
 namespace Cyravan.Tests;
@@ -107,5 +109,25 @@ public class FrameTests
 
         AssertColour(Rgb.Black, missing.GetPixel(80, 45), 0);
         AssertColour(Rgb.Black, unreadable.GetPixel(80, 45), 0);
+    }
+
+    [Fact]
+    public async Task A_transition_from_a_reused_picture_survives_the_cache_dropping_its_oldest_entry()
+    {
+        var crossfade = new TransitionIn(TransitionKind.Crossfade, TimeSpan.FromSeconds(1));
+        ImageClip Clip(double start, string picture, TransitionIn transition) => new(TimeSpan.FromSeconds(start), TimeSpan.FromSeconds(1),
+            Ref(picture), transition, 0, 0, 0, 0, RelativeRect.Full, RelativeRect.Full, null, null, 0);
+        var first = Picture(Folder(), 16, 9, Red, Red, Red, Red);
+        var clips = new List<VisualClip> { Clip(0, first, Cut) };
+        for (var i = 1; i <= 5; i++) clips.Add(Clip(i, Picture(Folder(), 16, 9, Green, Green, Green, Green), Cut));
+        clips.Add(Clip(6, first, Cut));
+        clips.Add(Clip(7, Picture(Folder(), 16, 9, Blue, Blue, Blue, Blue), crossfade));
+        using var renderer = new FrameRenderer(new Timeline("t", 16 / 9.0, clips, []), CanvasDevice.GetSharedDevice(), 16, 9);
+
+        for (var second = 0.5; second < 7; second++) await renderer.RenderAsync(TimeSpan.FromSeconds(second));
+        await renderer.RenderAsync(TimeSpan.FromSeconds(7.5));
+
+        var pixel = renderer.Target.GetPixelBytes().AsSpan(4 * (4 * 16 + 8), 3).ToArray();
+        AssertColour(new Rgb(128, 0, 128), new SkiaSharp.SKColor(pixel[2], pixel[1], pixel[0]), 3);
     }
 }

@@ -55,6 +55,17 @@ public class VideoTests
     }
 
     [Fact]
+    public async Task A_crossfade_longer_than_a_second_keeps_drawing_the_outgoing_video()
+    {
+        var clip = new VideoClip(TimeSpan.Zero, TimeSpan.FromSeconds(1), Ref(Colours()), Cut, TimeSpan.Zero, TimeSpan.FromSeconds(0.5));
+        var crossfade = new TransitionIn(TransitionKind.Crossfade, TimeSpan.FromSeconds(2));
+
+        using var frame = await FrameAsync(new Timeline("t", 16 / 9.0, [clip, Card(1, 3, Blue, crossfade)], []), 2.5);
+
+        AssertColour(new Rgb(64, 0, 191), frame.GetPixel(80, 45), 3);
+    }
+
+    [Fact]
     public async Task An_undecodable_video_draws_a_placeholder_and_exports_with_a_warning()
     {
         var folder = Folder();
