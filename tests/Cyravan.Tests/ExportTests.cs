@@ -17,10 +17,8 @@ public class ExportTests
         var timeline = new Timeline("t", 16 / 9.0,
             [
                 Card(0, 0.5, Blue),
-                new ImageClip(TimeSpan.FromSeconds(0.5), TimeSpan.FromSeconds(0.5), picture, Cut, 0, 0, 0, 0,
-                    RelativeRect.Full, RelativeRect.Full, null, null, 0),
-                new ImageClip(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(0.5), picture, Cut, 0, 0, 0, 0,
-                    RelativeRect.Full, RelativeRect.Full, null, null, 1),
+                Still(0.5, 0.5, picture),
+                Still(1, 0.5, picture, quarterTurns: 1),
             ],
             [new AudioClip(TimeSpan.Zero, Ref(tone), AudioRole.Music)]);
         var output = Path.Combine(folder, "out.mp4");

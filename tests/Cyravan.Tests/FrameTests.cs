@@ -72,10 +72,8 @@ public class FrameTests
     public async Task A_quarter_turned_picture_is_fitted_on_its_side()
     {
         var picture = Picture(Folder(), 40, 20, Red, Blue, Red, Blue);
-        var clip = new ImageClip(TimeSpan.Zero, TimeSpan.FromSeconds(2), Ref(picture), Cut, 0, 0, 0, 0,
-            RelativeRect.Full, RelativeRect.Full, null, null, 1);
 
-        using var frame = await FrameAsync(new Timeline("t", 16 / 9.0, [clip], []), 1);
+        using var frame = await FrameAsync(new Timeline("t", 16 / 9.0, [Still(0, 2, Ref(picture), quarterTurns: 1)], []), 1);
 
         AssertColour(Red, frame.GetPixel(80, 20));
         AssertColour(Blue, frame.GetPixel(80, 70));
@@ -100,9 +98,7 @@ public class FrameTests
     {
         var notAPicture = Path.Combine(Folder(), "notes.png");
         File.WriteAllText(notAPicture, "not a picture");
-        ImageClip Clip(double start, MediaRef media) => new(TimeSpan.FromSeconds(start), TimeSpan.FromSeconds(1), media, Cut,
-            0, 0, 0, 0, RelativeRect.Full, RelativeRect.Full, null, null, 0);
-        var timeline = new Timeline("t", 16 / 9.0, [Clip(0, new MediaRef("gone.png", "/nowhere/gone.png")), Clip(1, Ref(notAPicture))], []);
+        var timeline = new Timeline("t", 16 / 9.0, [Still(0, 1, new MediaRef("gone.png", "/nowhere/gone.png")), Still(1, 1, Ref(notAPicture))], []);
 
         using var missing = await FrameAsync(timeline, 0.5);
         using var unreadable = await FrameAsync(timeline, 1.5);
@@ -115,13 +111,11 @@ public class FrameTests
     public async Task A_transition_from_a_reused_picture_survives_the_cache_dropping_its_oldest_entry()
     {
         var crossfade = new TransitionIn(TransitionKind.Crossfade, TimeSpan.FromSeconds(1));
-        ImageClip Clip(double start, string picture, TransitionIn transition) => new(TimeSpan.FromSeconds(start), TimeSpan.FromSeconds(1),
-            Ref(picture), transition, 0, 0, 0, 0, RelativeRect.Full, RelativeRect.Full, null, null, 0);
-        var first = Picture(Folder(), 16, 9, Red, Red, Red, Red);
-        var clips = new List<VisualClip> { Clip(0, first, Cut) };
-        for (var i = 1; i <= 5; i++) clips.Add(Clip(i, Picture(Folder(), 16, 9, Green, Green, Green, Green), Cut));
-        clips.Add(Clip(6, first, Cut));
-        clips.Add(Clip(7, Picture(Folder(), 16, 9, Blue, Blue, Blue, Blue), crossfade));
+        var first = Ref(Picture(Folder(), 16, 9, Red, Red, Red, Red));
+        var clips = new List<VisualClip> { Still(0, 1, first) };
+        for (var i = 1; i <= 5; i++) clips.Add(Still(i, 1, Ref(Picture(Folder(), 16, 9, Green, Green, Green, Green))));
+        clips.Add(Still(6, 1, first));
+        clips.Add(Still(7, 1, Ref(Picture(Folder(), 16, 9, Blue, Blue, Blue, Blue)), crossfade));
         using var renderer = new FrameRenderer(new Timeline("t", 16 / 9.0, clips, []), CanvasDevice.GetSharedDevice(), 16, 9);
 
         for (var second = 0.5; second < 7; second++) await renderer.RenderAsync(TimeSpan.FromSeconds(second));

@@ -29,6 +29,11 @@ internal static class Media
     public static TitleCard Card(double start, double duration, Rgb background, TransitionIn? transition = null) =>
         new(TimeSpan.FromSeconds(start), TimeSpan.FromSeconds(duration), transition ?? Cut, background, new Caption(" ", Blocks(background).Style));
 
+    /// <summary>A picture fitted whole, without a pan.</summary>
+    public static ImageClip Still(double start, double duration, MediaRef media, TransitionIn? transition = null, int quarterTurns = 0) =>
+        new(TimeSpan.FromSeconds(start), TimeSpan.FromSeconds(duration), media, transition ?? Cut, 0, 0, 0, 0,
+            RelativeRect.Full, RelativeRect.Full, null, null, quarterTurns);
+
     public static async Task<SKBitmap> FrameAsync(Timeline timeline, double seconds)
     {
         var png = Path.Combine(Folder(), "frame.png");
