@@ -84,7 +84,7 @@ public static class VideoExporter
         frameSize.Properties[DefaultStride] = (uint)(options.Width * 4);
 
         var videoStream = new VideoStreamDescriptor(frameSize);
-        var audioStream = new AudioStreamDescriptor(AudioEncodingProperties.CreatePcm(48_000, 2, 16));
+        var audioStream = new AudioStreamDescriptor(AudioEncodingProperties.CreatePcm(RenderOptions.AudioSampleRate, RenderOptions.AudioChannels, 16));
 
         var source = new MediaStreamSource(videoStream, audioStream)
         {
@@ -116,8 +116,8 @@ public static class VideoExporter
                 Buffer.BlockCopy(audio, (int)(nextAudioFrame * 4), bytes, 0, bytes.Length);
 
                 var sample = MediaStreamSample.CreateFromBuffer(bytes.AsBuffer(),
-                    TimeSpan.FromTicks(nextAudioFrame * TicksPerSecond / 48_000));
-                sample.Duration = TimeSpan.FromTicks(frames * TicksPerSecond / 48_000);
+                    TimeSpan.FromTicks(nextAudioFrame * TicksPerSecond / RenderOptions.AudioSampleRate));
+                sample.Duration = TimeSpan.FromTicks(frames * TicksPerSecond / RenderOptions.AudioSampleRate);
                 nextAudioFrame += frames;
                 request.Sample = sample;
                 return;
@@ -143,8 +143,7 @@ public static class VideoExporter
                 var frameTime = TimeSpan.FromTicks(index * frameTicks);
                 await renderer.RenderAsync(frameTime).ConfigureAwait(false);
 
-                var bitmap = (CanvasBitmap)renderer.Target;
-                var bytes = bitmap.GetPixelBytes();
+                var bytes = renderer.Target.GetPixelBytes();
 
                 var sample = MediaStreamSample.CreateFromBuffer(bytes.AsBuffer(), frameTime);
                 sample.Duration = TimeSpan.FromTicks(frameTicks);
@@ -174,7 +173,7 @@ public static class VideoExporter
         profile.Video.FrameRate.Denominator = 1;
         profile.Video.PixelAspectRatio.Numerator = 1;
         profile.Video.PixelAspectRatio.Denominator = 1;
-        profile.Audio = AudioEncodingProperties.CreateAac(48_000, 2, options.AudioBitrate);
+        profile.Audio = AudioEncodingProperties.CreateAac(RenderOptions.AudioSampleRate, RenderOptions.AudioChannels, options.AudioBitrate);
 
         var fullOutput = Path.GetFullPath(outputPath);
         Directory.CreateDirectory(Path.GetDirectoryName(fullOutput)!);
@@ -244,7 +243,7 @@ public static class VideoExporter
         // The full path is used so a relative path with no folder still yields a directory to
         // create.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(pngPath))!);
-        await ((CanvasBitmap)renderer.Target).SaveAsync(Path.GetFullPath(pngPath),
+        await renderer.Target.SaveAsync(Path.GetFullPath(pngPath),
             CanvasBitmapFileFormat.Png).AsTask().ConfigureAwait(false);
     }
 
