@@ -250,10 +250,10 @@ public sealed class FrameRenderer : IDisposable
             var decoder = path != null && File.Exists(path) ? VideoDecoder.TryOpen(path) : null;
             if (decoder == null && path != null)
                 _undecodable.Add(Path.GetFileName(path));
-            var canvas = decoder == null
+            var frame = decoder == null
                 ? null
                 : CanvasBitmap.CreateFromBytes(_device, decoder.Pixels, decoder.Width, decoder.Height, DirectXPixelFormat.B8G8R8A8UIntNormalized, 96, CanvasAlphaMode.Ignore);
-            state = (decoder, canvas);
+            state = (decoder, frame);
             _videos[clip] = state;
         }
         if (state.Decoder == null || state.Frame == null)
@@ -316,22 +316,22 @@ public sealed class FrameRenderer : IDisposable
 
         switch (clip)
         {
-            case ImageClip file:
+            case ImageClip image:
                 if (bitmap != null)
                     DrawPicture(
                         ds,
                         bitmap,
-                        file.PixelWidth,
-                        file.PixelHeight,
-                        file.CanvasWidth,
-                        file.CanvasHeight,
-                        file.PanFrom,
-                        file.PanTo,
+                        image.PixelWidth,
+                        image.PixelHeight,
+                        image.CanvasWidth,
+                        image.CanvasHeight,
+                        image.PanFrom,
+                        image.PanTo,
                         progress,
-                        file.RotateQuarterTurns,
+                        image.RotateQuarterTurns,
                         opacity);
-                if (file.Caption is { } fileCaption && !string.IsNullOrWhiteSpace(fileCaption.Text))
-                    DrawCaption(ds, fileCaption, opacity);
+                if (image.Caption is { } imageCaption && !string.IsNullOrWhiteSpace(imageCaption.Text))
+                    DrawCaption(ds, imageCaption, opacity);
                 break;
             case TitleCard title:
                 // The title background fades with the layer's opacity, so a title card taking part
@@ -513,11 +513,11 @@ public sealed class FrameRenderer : IDisposable
                 _ => anchorX - maxWidth / 2,
             };
             y = (float)(anchor.Y * _height);
-            var inkBounds = layout.LayoutBounds;
+            var layoutBounds = layout.LayoutBounds;
             // Math.Max stops the upper bound from dropping below the lower bound, because
             // Math.Clamp throws when min exceeds max. This can happen with wide text.
-            x = Math.Clamp(x, margin - (float)inkBounds.X, Math.Max(margin, _width - margin - (float)(inkBounds.X + inkBounds.Width)));
-            y = Math.Clamp(y, topMargin * 0.5f, Math.Max(topMargin * 0.5f, _height - topMargin * 0.5f - (float)inkBounds.Height));
+            x = Math.Clamp(x, margin - (float)layoutBounds.X, Math.Max(margin, _width - margin - (float)(layoutBounds.X + layoutBounds.Width)));
+            y = Math.Clamp(y, topMargin * 0.5f, Math.Max(topMargin * 0.5f, _height - topMargin * 0.5f - (float)layoutBounds.Height));
         }
         // The shadow offset grows with the font size but is never below 1.5. At 43.2 it is 2.4.
         var offset = Math.Max(fontSize / 18f, 1.5f);

@@ -76,14 +76,14 @@ public static class VideoExporter
         Exception? renderError = null;
 
         // What the transcoder pulls from: one video track and one audio track.
-        var frameSize = VideoEncodingProperties.CreateUncompressed(MediaEncodingSubtypes.Bgra8,
+        var videoProperties = VideoEncodingProperties.CreateUncompressed(MediaEncodingSubtypes.Bgra8,
             (uint)options.Width, (uint)options.Height);
-        frameSize.FrameRate.Numerator = (uint)options.FramesPerSecond;
-        frameSize.FrameRate.Denominator = 1;
+        videoProperties.FrameRate.Numerator = (uint)options.FramesPerSecond;
+        videoProperties.FrameRate.Denominator = 1;
         // Four bytes per pixel in BGRA8, so a 1920-wide frame has a stride of 7680.
-        frameSize.Properties[DefaultStride] = (uint)(options.Width * 4);
+        videoProperties.Properties[DefaultStride] = (uint)(options.Width * 4);
 
-        var videoStream = new VideoStreamDescriptor(frameSize);
+        var videoStream = new VideoStreamDescriptor(videoProperties);
         var audioStream = new AudioStreamDescriptor(AudioEncodingProperties.CreatePcm(RenderOptions.AudioSampleRate, RenderOptions.AudioChannels, 16));
 
         var source = new MediaStreamSource(videoStream, audioStream)
